@@ -1,0 +1,5 @@
+namespace GameMicSoundboard.App;
+
+public partial class App : System.Windows.Application
+{
+}
