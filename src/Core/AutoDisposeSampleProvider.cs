@@ -40,8 +40,9 @@ public sealed class AutoDisposeSampleProvider : ISampleProvider
         }
 
         var read = _source.Read(buffer, offset, count);
-        // The first zero-length read marks the end and triggers disposal.
-        if (read == 0)
+        // The first short read marks the end and triggers disposal: MixingSampleProvider drops an
+        // input after a short read, so a zero-length read would never come.
+        if (read < count)
         {
             DisposeOnce();
         }

@@ -2,6 +2,16 @@ using GameMicSoundboard.App.Models;
 
 namespace GameMicSoundboard.App.Core;
 
+/// <summary>
+/// Message is empty when Allowed is true; otherwise it says why the clip may not play.
+/// </summary>
+public sealed record PlaybackDecision(bool Allowed, string Message)
+{
+    public static PlaybackDecision Allow() => new(true, string.Empty);
+
+    public static PlaybackDecision Deny(string message) => new(false, message);
+}
+
 public sealed class SafetyPolicyService
 {
     private readonly Dictionary<string, DateTimeOffset> _lastClipPlay = new();
