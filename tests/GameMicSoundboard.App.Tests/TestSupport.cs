@@ -1,4 +1,6 @@
+using AccountService;
 using GameMicSoundboard.App.Core;
+using Microsoft.AspNetCore.Builder;
 using NAudio.Wave;
 
 namespace GameMicSoundboard.App.Tests;
@@ -56,5 +58,60 @@ public static class TestSupport
         using var writer = new WaveFileWriter(path, format);
         writer.WriteSamples(samples, 0, samples.Length);
         return path;
+    }
+}
+
+/// <summary>
+/// The account service stand-in, hosted in-process on a free loopback port.
+/// </summary>
+public sealed class StandIn : IAsyncDisposable
+{
+    private readonly WebApplication _app;
+
+    private StandIn(WebApplication app)
+    {
+        _app = app;
+        Url = app.Urls.First();
+    }
+
+    public string Url { get; }
+
+    public static async Task<StandIn> StartAsync(params string[] settings)
+    {
+        var app = AccountServiceHost.Create(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning", .. settings]);
+        await app.StartAsync();
+        return new StandIn(app);
+    }
+
+    public ValueTask DisposeAsync() => _app.DisposeAsync();
+}
+
+/// <summary>
+/// The account classes joined as the program joins them, on their own config folder.
+/// </summary>
+public sealed class AccountSession
+{
+    public AccountSession(string baseUrl, string? configDirectory = null)
+    {
+        ConfigDirectory = configDirectory ?? TestSupport.NewTempDirectory();
+        Client = new AuthApiClient(baseUrl);
+        License = new LicenseService(Client, ConfigDirectory);
+        Auth = new AuthStateService(Client, new SecureTokenStore(ConfigDirectory), License);
+        Gate = new FeatureGateService(Auth, License);
+    }
+
+    public string ConfigDirectory { get; }
+    public AuthApiClient Client { get; }
+    public LicenseService License { get; }
+    public AuthStateService Auth { get; }
+    public FeatureGateService Gate { get; }
+
+    /// <summary>
+    /// The stand-in has no mail or SMS, so the code is read from the end of its answer.
+    /// </summary>
+    public async Task LoginAsync(string account)
+    {
+        var message = await Auth.SendCodeAsync(account);
+        await Auth.LoginAsync(account, message![^6..]);
     }
 }
