@@ -60,6 +60,20 @@ public sealed class AuthApiClient : IAuthApiClient, IDisposable
     public Task<ConfigPackageMetadata> ResolveConfigPackageAsync(string code, CancellationToken cancellationToken = default) =>
         SendAsync<ConfigPackageMetadata>(HttpMethod.Get, $"api/config-packages/{Uri.EscapeDataString(code.Trim())}", null, cancellationToken);
 
+    /// <summary>
+    /// Saves the package to a temporary zip file, which the caller deletes after importing it. The
+    /// download address may be on another host, so the bearer token is not sent with it.
+    /// </summary>
+    public async Task<string> DownloadConfigPackageAsync(ConfigPackageMetadata package, CancellationToken cancellationToken = default)
+    {
+        using var response = await _httpClient.GetAsync(package.DownloadUrl, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+        await EnsureSuccessAsync(response, cancellationToken);
+        var path = Path.Combine(Path.GetTempPath(), $"config-package-{Guid.NewGuid():N}.zip");
+        await using var file = File.Create(path);
+        await response.Content.CopyToAsync(file, cancellationToken);
+        return path;
+    }
+
     public void Dispose() => _httpClient.Dispose();
 
     private async Task<LoginResponse> LoginAsync(string path, object body, CancellationToken cancellationToken)

@@ -266,6 +266,72 @@ public sealed class ConfigService
         EnsureSeedFiles();
     }
 
+    /// <summary>
+    /// Imports a package zip (clips.json, categories.json, profiles.json and AudioLibrary/) into a
+    /// new package space and makes it active. Apply keeps only the package's clips, categories and
+    /// profiles; Append starts from a copy of the current space and adds the package's clips and
+    /// categories whose ids are not there yet. A config.json in the package is ignored, since device
+    /// choices belong to this machine.
+    /// </summary>
+    public ConfigSpaceRecord ImportConfigPackage(string zipPath, ConfigPackageMetadata package, ConfigPackageImportMode mode)
+    {
+        var packageDirectory = Path.Combine(Path.GetTempPath(), $"config-package-{Guid.NewGuid():N}");
+        try
+        {
+            // The zip is unpacked before the space is created, so a broken package leaves no space.
+            System.IO.Compression.ZipFile.ExtractToDirectory(zipPath, packageDirectory);
+            var sourceSpaceId = SpaceService.ActiveSpaceId;
+            var space = SpaceService.CreatePackageSpace(package.Name, package.Code, package.Name, package.Version);
+            var append = mode == ConfigPackageImportMode.AppendAsNewSpace;
+            if (append)
+            {
+                SpaceService.CopySpaceContents(sourceSpaceId, space.Id);
+            }
+
+            SwitchSpace(space.Id);
+            var packageCategories = LoadJson<List<SoundCategory>?>(Path.Combine(packageDirectory, "categories.json"), null);
+            var packageProfiles = LoadJson<List<PlaybackProfile>?>(Path.Combine(packageDirectory, "profiles.json"), null);
+            if (packageCategories is not null)
+            {
+                var categories = append ? LoadCategories() : [];
+                categories.AddRange(packageCategories.Where(category => categories.All(existing => existing.Id != category.Id)));
+                SaveCategories(categories);
+            }
+
+            if (!append && packageProfiles is not null)
+            {
+                SaveProfiles(packageProfiles);
+            }
+
+            var clips = append ? LoadClips() : [];
+            foreach (var clip in LoadJson(Path.Combine(packageDirectory, "clips.json"), new List<SoundClip>()))
+            {
+                var audioPath = FindPackageAudioFile(packageDirectory, clip.FilePath);
+                if (audioPath is null || clips.Any(existing => existing.Id == clip.Id))
+                {
+                    continue;
+                }
+
+                clip.FilePath = CopyAudioFileToLibrary(audioPath);
+                clips.Add(clip);
+            }
+
+            SaveClips(clips);
+            return space;
+        }
+        finally
+        {
+            try
+            {
+                Directory.Delete(packageDirectory, recursive: true);
+            }
+            catch
+            {
+                // The unpacked copy is only temporary.
+            }
+        }
+    }
+
     public static List<SoundCategory> GetDefaultCategories()
     {
         return new List<SoundCategory>
@@ -518,6 +584,23 @@ public sealed class ConfigService
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         var json = JsonSerializer.Serialize(value, JsonOptions);
         File.WriteAllText(path, json);
+    }
+
+    /// <summary>
+    /// A package clip names its audio by a path from the author's machine, so only the part below
+    /// AudioLibrary, or the bare file name, is looked up, and only inside the package's library.
+    /// </summary>
+    private static string? FindPackageAudioFile(string packageDirectory, string clipFilePath)
+    {
+        var normalized = clipFilePath.Replace('\\', '/');
+        var marker = normalized.LastIndexOf("AudioLibrary/", StringComparison.OrdinalIgnoreCase);
+        var relativePath = marker >= 0 ? normalized[(marker + "AudioLibrary/".Length)..] : Path.GetFileName(normalized);
+        var libraryDirectory = Path.GetFullPath(Path.Combine(packageDirectory, "AudioLibrary"));
+        var candidate = Path.GetFullPath(Path.Combine(libraryDirectory, relativePath));
+        return candidate.StartsWith(libraryDirectory + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) &&
+               IsSupportedAudioFile(candidate) && File.Exists(candidate)
+            ? candidate
+            : null;
     }
 
     private string GetUniqueLibraryPath(string baseName, string extension)

@@ -2,7 +2,7 @@
 // had here. It serves exactly the routes that GameMicSoundboard.App's AuthApiClient calls, with the
 // same JSON, and keeps everything in memory. It sends no mail or SMS: a login code is printed on the
 // console and returned in the answer. As a licence and billing stand-in it never grants VIP and
-// never marks an order paid.
+// never marks an order paid. Shared config packages are the zip files in its PackagesDirectory.
 using System.Security.Cryptography;
 using System.Text.Json.Serialization;
 
@@ -11,7 +11,8 @@ namespace AccountService;
 public static class AccountServiceHost
 {
     /// <summary>
-    /// Builds the stand-in from command-line style arguments (--urls, --DisabledAccounts=a,b);
+    /// Builds the stand-in from command-line style arguments (--urls, --DisabledAccounts=a,b,
+    /// --PackagesDirectory=folder);
     /// tests host it in-process with --urls http://127.0.0.1:0.
     /// </summary>
     public static WebApplication Create(params string[] args)
@@ -34,8 +35,38 @@ public static class AccountServiceHost
         app.MapPost("/api/orders", (HttpRequest http, OrderRequest request) => WithUser(store, http, user => Results.Ok(store.CreateOrder(user))));
         app.MapGet("/api/orders/{orderNo}", (HttpRequest http, string orderNo) => WithUser(store, http, user =>
             store.FindOrder(user, orderNo) is { } order ? Results.Ok(order) : Error(404, "order_not_found", "订单不存在。")));
+        var packagesDirectory = app.Configuration["PackagesDirectory"];
+        app.MapGet("/api/config-packages/{code}", (HttpRequest http, string code) => FindPackage(packagesDirectory, code) is { } path
+            ? Results.Ok(new
+            {
+                code,
+                name = Path.GetFileNameWithoutExtension(path),
+                version = File.GetLastWriteTimeUtc(path).ToString("yyyyMMddHHmmss"),
+                downloadUrl = $"{http.Scheme}://{http.Host}/api/config-packages/{Uri.EscapeDataString(code)}/download"
+            })
+            : PackageNotFound());
+        app.MapGet("/api/config-packages/{code}/download", (string code) => FindPackage(packagesDirectory, code) is { } path
+            ? Results.File(path, "application/zip")
+            : PackageNotFound());
         return app;
     }
+
+    /// <summary>
+    /// Packages are the files &lt;code&gt;.zip in the folder named by the setting PackagesDirectory; a
+    /// code is only letters, digits, '-' and '_', so it never leaves that folder.
+    /// </summary>
+    private static string? FindPackage(string? packagesDirectory, string code)
+    {
+        if (string.IsNullOrWhiteSpace(packagesDirectory) || code.Length == 0 || !code.All(ch => char.IsAsciiLetterOrDigit(ch) || ch is '-' or '_'))
+        {
+            return null;
+        }
+
+        var path = Path.Combine(Path.GetFullPath(packagesDirectory), code + ".zip");
+        return File.Exists(path) ? path : null;
+    }
+
+    private static IResult PackageNotFound() => Error(404, "package_not_found", "配置包不存在，请检查分享码。");
 
     private static IResult SendCode(AccountStore store, string? account)
     {
