@@ -14,8 +14,6 @@ public static class AudioNormalizationModes
     public const string VeryLoud = "VeryLoud";
     public const string Custom = "Custom";
 
-    public static IReadOnlyList<string> All { get; } = [Off, VeryQuiet, Quiet, Standard, Loud, VeryLoud, Custom];
-
     public static bool IsEnabled(AudioNormalizationConfig config) => config.Mode != Off;
 
     /// <summary>
