@@ -417,11 +417,13 @@ public partial class MainWindow : Window
 
     // ---- Clips ----
 
-    private void RefreshClipList()
-    {
-        var categoryId = SelectedCategory?.Id;
-        ClipList.ItemsSource = _clips.Where(c => c.CategoryId == categoryId).OrderBy(c => c.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
-    }
+    /// <summary>
+    /// A category's clips in name order, the order the list shows and sequential play follows.
+    /// </summary>
+    private List<SoundClip> ClipsOf(string? categoryId) =>
+        [.. _clips.Where(c => c.CategoryId == categoryId).OrderBy(c => c.Name, StringComparer.CurrentCultureIgnoreCase)];
+
+    private void RefreshClipList() => ClipList.ItemsSource = ClipsOf(SelectedCategory?.Id);
 
     private void OnClipSelected(object sender, SelectionChangedEventArgs e)
     {
@@ -598,7 +600,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void PlayCategory(SoundCategory category)
     {
-        var clips = _clips.Where(c => c.CategoryId == category.Id).OrderBy(c => c.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
+        var clips = ClipsOf(category.Id);
         if (clips.Count == 0)
         {
             SetStatus($"分类「{category.Name}」中没有音效。");

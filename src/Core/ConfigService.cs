@@ -290,7 +290,6 @@ public sealed class ConfigService
 
             SwitchSpace(space.Id);
             var packageCategories = LoadJson<List<SoundCategory>?>(Path.Combine(packageDirectory, "categories.json"), null);
-            var packageProfiles = LoadJson<List<PlaybackProfile>?>(Path.Combine(packageDirectory, "profiles.json"), null);
             if (packageCategories is not null)
             {
                 var categories = append ? LoadCategories() : [];
@@ -298,7 +297,8 @@ public sealed class ConfigService
                 SaveCategories(categories);
             }
 
-            if (!append && packageProfiles is not null)
+            // Append keeps the current space's profiles, so the package's are read only for Apply.
+            if (!append && LoadJson<List<PlaybackProfile>?>(Path.Combine(packageDirectory, "profiles.json"), null) is { } packageProfiles)
             {
                 SaveProfiles(packageProfiles);
             }
