@@ -164,7 +164,7 @@ public sealed class ConfigSpaceService
 
         // The folder is copied before the record is added, so a failed copy leaves no index entry
         // behind.
-        CopyDirectory(GetSpaceDirectory(source.Id), GetSpaceDirectory(copy.Id));
+        CopySpaceContents(source.Id, copy.Id);
         _index.Spaces.Add(copy);
         SaveIndex();
         return copy;
@@ -229,7 +229,35 @@ public sealed class ConfigSpaceService
 
     public void CopySpaceContents(string sourceSpaceId, string destinationSpaceId)
     {
-        CopyDirectory(GetSpaceDirectory(sourceSpaceId), GetSpaceDirectory(destinationSpaceId));
+        var destinationDirectory = GetSpaceDirectory(destinationSpaceId);
+        CopyDirectory(GetSpaceDirectory(sourceSpaceId), destinationDirectory);
+
+        // The copied clips.json still names the source's library, so each clip under it is pointed
+        // at the same relative path in the copy's own library; deleting a file in one space then
+        // leaves the other space's clip playable.
+        var clipsPath = Path.Combine(destinationDirectory, "clips.json");
+        List<SoundClip>? clips;
+        try
+        {
+            clips = JsonSerializer.Deserialize<List<SoundClip>>(File.ReadAllText(clipsPath), _jsonOptions);
+        }
+        catch
+        {
+            // A missing or unreadable clips.json has no paths to repoint.
+            return;
+        }
+
+        var sourceLibrary = Path.GetFullPath(Path.Combine(GetSpaceDirectory(sourceSpaceId), "AudioLibrary"));
+        foreach (var clip in clips ?? [])
+        {
+            if (!string.IsNullOrWhiteSpace(clip.FilePath) &&
+                Path.GetFullPath(clip.FilePath).StartsWith(sourceLibrary + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+            {
+                clip.FilePath = Path.Combine(destinationDirectory, "AudioLibrary", Path.GetRelativePath(sourceLibrary, Path.GetFullPath(clip.FilePath)));
+            }
+        }
+
+        File.WriteAllText(clipsPath, JsonSerializer.Serialize(clips, _jsonOptions));
     }
 
     private void LoadOrCreateIndex()

@@ -63,7 +63,8 @@ public sealed class ConfigServiceTests
     {
         var config = TestSupport.NewConfigService();
         var spaces = config.SpaceService;
-        config.SaveClips([new SoundClip { Name = "self clip" }]);
+        var selfFile = config.CopyAudioFileToLibrary(TestSupport.WriteSineWav(Path.Combine(TestSupport.NewTempDirectory(), "quiet.wav"), 0.2, 0.3f));
+        config.SaveClips([new SoundClip { Name = "self clip", FilePath = selfFile }]);
 
         var blank = spaces.CreateBlankSpace("Match");
         config.SwitchSpace(blank.Id);
@@ -72,8 +73,13 @@ public sealed class ConfigServiceTests
 
         var copy = spaces.DuplicateSpace(spaces.GetSpace("self")!, "Match");
         Assert.Equal("Match 2", copy.Name);
+        // The copy's clip plays its own file, which outlives the source's.
+        config.SwitchSpace("self");
+        Assert.True(config.TryDeleteLibraryFile(selfFile));
         config.SwitchSpace(copy.Id);
-        Assert.Equal("self clip", config.LoadClips().Single().Name);
+        var copiedClip = config.LoadClips().Single();
+        Assert.Equal("self clip", copiedClip.Name);
+        Assert.True(config.IsInAudioLibrary(copiedClip.FilePath) && File.Exists(copiedClip.FilePath));
 
         spaces.RenameSpace(copy.Id, "  ");
         Assert.Equal("新配置", spaces.GetSpace(copy.Id)!.Name);

@@ -17,7 +17,7 @@ public sealed class PackageImportTests : IAsyncLifetime
         // would select the ranked profile if it were not ignored.
         var content = TestSupport.NewTempDirectory();
         TestSupport.WriteSineWav(Path.Combine(content, "AudioLibrary", "horn.wav"), 0.5, 0.3f);
-        File.WriteAllText(Path.Combine(content, "clips.json"), """[{"id":"p1","name":"Horn","categoryId":"pkg","filePath":"C:\\Users\\author\\AppData\\Roaming\\VoxJoy\\Spaces\\self\\AudioLibrary\\horn.wav"},{"id":"p2","name":"Lost","filePath":"C:\\lost.wav"},{"id":"p3","name":"Horn again","filePath":"horn.wav"}]""");
+        File.WriteAllText(Path.Combine(content, "clips.json"), """[{"id":"p1","name":"Horn","categoryId":"pkg","filePath":"C:\\Users\\author\\AppData\\Roaming\\Soundboard\\Spaces\\self\\AudioLibrary\\horn.wav"},{"id":"p2","name":"Lost","filePath":"C:\\lost.wav"},{"id":"p3","name":"Horn again","filePath":"horn.wav"}]""");
         File.WriteAllText(Path.Combine(content, "categories.json"), """[{"id":"pkg","name":"Team","sortOrder":9}]""");
         File.WriteAllText(Path.Combine(content, "config.json"), """{"selectedProfileId":"ranked"}""");
         ZipFile.CreateFromDirectory(content, Path.Combine(_packagesDirectory, Code + ".zip"));
@@ -50,14 +50,20 @@ public sealed class PackageImportTests : IAsyncLifetime
     public async Task ImportJob_AppendCopiesTheCurrentSpaceAndAddsThePackage()
     {
         var config = TestSupport.NewConfigService();
-        config.SaveClips([new SoundClip { Id = "own", Name = "Own" }, new SoundClip { Id = "p1", Name = "Mine already" }]);
+        var ownFile = config.CopyAudioFileToLibrary(TestSupport.WriteSineWav(Path.Combine(TestSupport.NewTempDirectory(), "own.wav"), 0.2, 0.3f));
+        config.SaveClips([new SoundClip { Id = "own", Name = "Own", FilePath = ownFile }, new SoundClip { Id = "p1", Name = "Mine already" }]);
 
         var space = await ImportAsync(config, ConfigPackageImportMode.AppendAsNewSpace);
 
         Assert.Equal(space.Id, config.SpaceService.ActiveSpaceId);
-        Assert.Equal(["Horn again", "Mine already", "Own"], config.LoadClips().Select(c => c.Name));
+        var clips = config.LoadClips();
+        Assert.Equal(["Horn again", "Mine already", "Own"], clips.Select(c => c.Name));
+        // The current space's clip moves over with its own copy of the file, which outlives the source's.
+        Assert.True(config.IsInAudioLibrary(clips[2].FilePath));
         Assert.Equal(7, config.LoadCategories().Count);
         config.SwitchSpace("self");
+        Assert.True(config.TryDeleteLibraryFile(ownFile));
+        Assert.True(File.Exists(clips[2].FilePath));
         Assert.Equal(2, config.LoadClips().Count);
         Assert.Equal(6, config.LoadCategories().Count);
     }
