@@ -253,7 +253,7 @@ public sealed class ConfigSpaceService
             if (!string.IsNullOrWhiteSpace(clip.FilePath) &&
                 Path.GetFullPath(clip.FilePath).StartsWith(sourceLibrary + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             {
-                clip.FilePath = Path.Combine(destinationDirectory, "AudioLibrary", Path.GetRelativePath(sourceLibrary, Path.GetFullPath(clip.FilePath)));
+                clip.FilePath = Path.Combine(destinationDirectory, "AudioLibrary", Path.GetRelativePath(sourceLibrary, clip.FilePath));
             }
         }
 
