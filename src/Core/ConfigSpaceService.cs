@@ -349,10 +349,9 @@ public sealed class ConfigSpaceService
         foreach (var fileName in new[] { "config.json", "clips.json", "categories.json", "profiles.json" })
         {
             var source = Path.Combine(_rootDirectory, fileName);
-            if (File.Exists(source))
+            if (File.Exists(source) && !File.Exists(Path.Combine(spaceDirectory, fileName)))
             {
-                // No overwrite here, so a file already in the space is kept. An existing file
-                // makes File.Copy throw.
+                // A file already in the space is kept, so a migration that runs again skips it.
                 File.Copy(source, Path.Combine(spaceDirectory, fileName), overwrite: false);
             }
         }

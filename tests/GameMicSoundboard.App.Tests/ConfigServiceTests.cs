@@ -95,5 +95,16 @@ public sealed class ConfigServiceTests
 
         // The index is read back by the next start.
         Assert.Equal("self", new ConfigService().SpaceService.Spaces.Single().Id);
+
+        // Legacy root files stay after migration. With "self" deleted they go to the first space,
+        // which takes them again at every start while it has no clips.json, keeping what it has.
+        File.WriteAllText(Path.Combine(config.ConfigDirectory, "config.json"), "{}");
+        var restarted = new ConfigService();
+        var first = restarted.SpaceService.CreateBlankSpace("First");
+        restarted.SwitchSpace(restarted.SpaceService.CreateBlankSpace("Second").Id);
+        restarted.SpaceService.DeleteSpace("self");
+        new ConfigService();
+        new ConfigService();
+        Assert.True(File.Exists(Path.Combine(restarted.SpaceService.GetSpaceDirectory(first.Id), "config.json")));
     }
 }
