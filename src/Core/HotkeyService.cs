@@ -52,6 +52,7 @@ public sealed class HotkeyService : IDisposable
     private readonly Dictionary<string, long> _lastFireTicks = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _pressedKeys = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _firedKeyboardChords = new(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> _rawPressedKeys = new(StringComparer.OrdinalIgnoreCase);
     private readonly List<string> _registrationMessages = new();
     private int _nextHotkeyId = 1000;
     private HwndSource? _source;
@@ -341,6 +342,7 @@ public sealed class HotkeyService : IDisposable
         _lastFireTicks.Clear();
         _pressedKeys.Clear();
         _firedKeyboardChords.Clear();
+        _rawPressedKeys.Clear();
         _registrationMessages.Clear();
         RegisteredHotkeyCount = 0;
         HookFallbackHotkeyCount = 0;
@@ -801,15 +803,20 @@ public sealed class HotkeyService : IDisposable
         };
     }
 
-    private static string? ResolveRawKeyboardGesture(RAWKEYBOARD keyboard)
+    private string? ResolveRawKeyboardGesture(RAWKEYBOARD keyboard)
     {
-        // Only key-down reports are matched. Key-up and other messages yield no gesture.
+        var keyName = FormatVirtualKey(keyboard.VKey);
+        // Only key-down reports are matched. Key-up and other messages yield no gesture and
+        // re-arm the key.
         if (keyboard.Message != WmKeyDown && keyboard.Message != WmSysKeyDown)
         {
+            _rawPressedKeys.Remove(keyName ?? "");
             return null;
         }
 
-        return FormatVirtualKey(keyboard.VKey);
+        // Only the first key-down of a press counts, so auto-repeat while the key is held fires
+        // nothing more; with a modifier held it is a chord, which the bare binding does not match.
+        return keyName is not null && _rawPressedKeys.Add(keyName) && !_rawPressedKeys.Any(IsModifierToken) ? keyName : null;
     }
 
     private static string? ResolveRawMouseGesture(RAWMOUSE mouse)
