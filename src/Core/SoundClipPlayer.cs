@@ -70,9 +70,13 @@ public sealed class SoundClipPlayer : IDisposable
             _playingClips.Add(playback);
             _activeProviders.Add(new ActiveClipProvider(clip.Id, currentMicProvider, _mainMixer));
             _activeProviders.Add(new ActiveClipProvider(clip.Id, currentMonitorProvider, _monitorMixer));
-            _mainMixer.AddMixerInput(currentMicProvider);
-            _monitorMixer.AddMixerInput(currentMonitorProvider);
         }
+
+        // The mixers are called outside the gate: a mixer reads its inputs under its own lock, and
+        // a clip that ends there takes the gate in RemovePlayback, so waiting for a mixer while
+        // holding the gate would deadlock.
+        _mainMixer.AddMixerInput(currentMicProvider);
+        _monitorMixer.AddMixerInput(currentMonitorProvider);
     }
 
     /// <summary>
@@ -102,24 +106,22 @@ public sealed class SoundClipPlayer : IDisposable
             _playingClips.Add(playback);
             _activeProviders.Add(new ActiveClipProvider(playback.ClipId, currentMicProvider, _mainMixer));
             _activeProviders.Add(new ActiveClipProvider(playback.ClipId, currentMonitorProvider, _monitorMixer));
-            _mainMixer.AddMixerInput(currentMicProvider);
-            _monitorMixer.AddMixerInput(currentMonitorProvider);
         }
+
+        _mainMixer.AddMixerInput(currentMicProvider);
+        _monitorMixer.AddMixerInput(currentMonitorProvider);
     }
 
     public void Stop(string clipId)
     {
+        ActiveClipProvider[] stopped;
         lock (_gate)
         {
             // This removes every playback of this clip id, including overlapping plays of the same
             // clip.
             _playingClips.RemoveAll(p => p.ClipId == clipId);
-            foreach (var activeProvider in _activeProviders.Where(p => p.ClipId == clipId).ToArray())
-            {
-                activeProvider.Mixer.RemoveMixerInput(activeProvider.Provider);
-                activeProvider.Provider.DisposeNow();
-                _activeProviders.Remove(activeProvider);
-            }
+            stopped = _activeProviders.Where(p => p.ClipId == clipId).ToArray();
+            _activeProviders.RemoveAll(p => p.ClipId == clipId);
 
             // With nothing left playing, the paused flag is cleared so the next Play starts
             // audible.
@@ -127,6 +129,13 @@ public sealed class SoundClipPlayer : IDisposable
             {
                 _isPaused = false;
             }
+        }
+
+        // Outside the gate, as in Play.
+        foreach (var activeProvider in stopped)
+        {
+            activeProvider.Mixer.RemoveMixerInput(activeProvider.Provider);
+            activeProvider.Provider.DisposeNow();
         }
     }
 
@@ -172,20 +181,22 @@ public sealed class SoundClipPlayer : IDisposable
 
     public void StopAll()
     {
+        ActiveClipProvider[] stopped;
         lock (_gate)
         {
-            // Mixer inputs are removed before disposal so the mixer does not read from a disposed
-            // provider.
-            _mainMixer.RemoveAllMixerInputs();
-            _monitorMixer.RemoveAllMixerInputs();
-            foreach (var activeProvider in _activeProviders.ToArray())
-            {
-                activeProvider.Provider.DisposeNow();
-            }
-
+            stopped = _activeProviders.ToArray();
             _activeProviders.Clear();
             _playingClips.Clear();
             _isPaused = false;
+        }
+
+        // Outside the gate, as in Play. Mixer inputs are removed before disposal so the mixer does
+        // not read from a disposed provider.
+        _mainMixer.RemoveAllMixerInputs();
+        _monitorMixer.RemoveAllMixerInputs();
+        foreach (var activeProvider in stopped)
+        {
+            activeProvider.Provider.DisposeNow();
         }
     }
 

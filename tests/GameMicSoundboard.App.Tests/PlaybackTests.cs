@@ -76,6 +76,33 @@ public sealed class PlaybackTests
         Assert.Equal(0f, Peak(mix, 1));
         Assert.False(_player.PauseAll());
         Assert.False(_player.ResumeAll());
+
+        // The devices read the mixers on their own threads, and Play and Stop must not deadlock
+        // with a read that ends another clip.
+        var blip = TestSupport.WriteSineWav(Path.Combine(_directory, "blip.wav"), 0.02, 0.5f);
+        var reading = true;
+        new Thread(() =>
+        {
+            while (Volatile.Read(ref reading))
+            {
+                Peak(mix, 1);
+                Peak(_player.MonitorOutput, 1);
+            }
+        }) { IsBackground = true }.Start();
+        var controls = Task.Run(() =>
+        {
+            for (var i = 0; i < 100; i++)
+            {
+                var clip = new SoundClip { FilePath = blip };
+                _player.Play(clip, 30, 1f);
+                if (i % 2 == 0)
+                {
+                    _player.Stop(clip.Id);
+                }
+            }
+        });
+        Assert.True(controls.Wait(TimeSpan.FromSeconds(10)));
+        Volatile.Write(ref reading, false);
     }
 
     [Fact]
