@@ -23,6 +23,7 @@ public sealed class AutoDisposeSampleProvider : ISampleProvider
 
     public WaveFormat WaveFormat => _source.WaveFormat;
     public bool IsPaused => _paused;
+    public bool IsDisposed => _disposed;
 
     public int Read(float[] buffer, int offset, int count)
     {

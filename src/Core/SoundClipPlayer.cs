@@ -282,6 +282,8 @@ public sealed class SoundClipPlayer : IDisposable
         lock (_gate)
         {
             _playingClips.RemoveAll(p => p.PlaybackId == playbackId);
+            // Copies that have ended leave the list too, so it does not keep every finished one.
+            _activeProviders.RemoveAll(p => p.Provider.IsDisposed);
             if (_playingClips.Count == 0)
             {
                 _isPaused = false;
