@@ -45,13 +45,18 @@ public sealed class AudioMixerService
     {
         var mix = new MixingSampleProvider(AudioSamplePipeline.MixerWaveFormat) { ReadFully = true };
 
-        // When monitoring is off the mix still runs and yields silence.
+        // When monitoring is off the mix still runs and yields silence. The effects are then read
+        // at zero volume, so each clip's monitor copy still ends and closes its file.
         if (config.MonitorSoundEffectsEnabled)
         {
             mix.AddMixerInput(new VolumeSampleProvider(soundEffectsProvider)
             {
                 Volume = Math.Clamp(config.SoundEffectVolume, 0f, 1f)
             });
+        }
+        else
+        {
+            mix.AddMixerInput(new VolumeSampleProvider(soundEffectsProvider) { Volume = 0f });
         }
 
         var masterVolume = Math.Min(config.MasterVolume, profile.MasterVolumeLimit);

@@ -38,6 +38,7 @@ public sealed class PlaybackTests
     {
         var path = TestSupport.WriteSineWav(Path.Combine(_directory, "long.wav"), 3, 0.5f);
         var mix = _mixer.CreateMainMix(null, _player.MainOutput, new AudioDeviceConfig(), _entertainment);
+        var silentMonitor = _mixer.CreateMonitorMix(_player.MonitorOutput, new AudioDeviceConfig { MonitorSoundEffectsEnabled = false }, _entertainment);
 
         _player.Play(new SoundClip { FilePath = path, StartMs = 1000, EndMs = 1500 }, 30, 0.5f);
         Assert.Equal(0.25 * 0.7, Peak(mix, 1), 0.01);
@@ -47,6 +48,9 @@ public sealed class PlaybackTests
         _player.Play(new SoundClip { FilePath = path }, 1, 10f);
         Assert.Equal(1f, Peak(mix, 1));
         Assert.InRange(CountAudibleSamples(mix, 40), 0.89 * 48_000, 1.01 * 48_000);
+        // With monitoring off the monitor copies still play out unheard and let go of the file.
+        Assert.Equal(0, CountAudibleSamples(silentMonitor, 40));
+        File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
 
         Assert.Throws<FileNotFoundException>(() => _player.Play(new SoundClip { FilePath = Path.Combine(_directory, "gone.wav") }, 30, 1f));
     }
