@@ -93,7 +93,7 @@ public sealed class PlaybackTests
                 Peak(_player.MonitorOutput, 1);
             }
         }) { IsBackground = true }.Start();
-        var controls = Task.Run(() =>
+        var controls = new Thread(() =>
         {
             for (var i = 0; i < 100; i++)
             {
@@ -104,8 +104,9 @@ public sealed class PlaybackTests
                     _player.Stop(clip.Id);
                 }
             }
-        });
-        Assert.True(controls.Wait(TimeSpan.FromSeconds(10)));
+        }) { IsBackground = true };
+        controls.Start();
+        Assert.True(controls.Join(TimeSpan.FromSeconds(10)));
         Volatile.Write(ref reading, false);
     }
 
