@@ -47,17 +47,10 @@ public sealed class AudioMixerService
 
         // When monitoring is off the mix still runs and yields silence. The effects are then read
         // at zero volume, so each clip's monitor copy still ends and closes its file.
-        if (config.MonitorSoundEffectsEnabled)
+        mix.AddMixerInput(new VolumeSampleProvider(soundEffectsProvider)
         {
-            mix.AddMixerInput(new VolumeSampleProvider(soundEffectsProvider)
-            {
-                Volume = Math.Clamp(config.SoundEffectVolume, 0f, 1f)
-            });
-        }
-        else
-        {
-            mix.AddMixerInput(new VolumeSampleProvider(soundEffectsProvider) { Volume = 0f });
-        }
+            Volume = config.MonitorSoundEffectsEnabled ? Math.Clamp(config.SoundEffectVolume, 0f, 1f) : 0f
+        });
 
         var masterVolume = Math.Min(config.MasterVolume, profile.MasterVolumeLimit);
         ISampleProvider output = new VolumeSampleProvider(mix) { Volume = Math.Clamp(masterVolume, 0f, 1f) };
