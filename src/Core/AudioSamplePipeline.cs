@@ -63,6 +63,7 @@ public sealed class ClampSampleProvider : ISampleProvider
 /// </summary>
 public sealed class MonoDownmixSampleProvider : ISampleProvider
 {
+    private readonly ISampleProvider _source;
     private readonly float[] _sourceBuffer = new float[4096];
 
     public MonoDownmixSampleProvider(ISampleProvider source)
@@ -70,17 +71,15 @@ public sealed class MonoDownmixSampleProvider : ISampleProvider
         if (source.WaveFormat.Channels < 1)
             throw new ArgumentException("Source must have at least one channel.", nameof(source));
 
-        this.source = source;
+        _source = source;
         WaveFormat = WaveFormat.CreateIeeeFloatWaveFormat(source.WaveFormat.SampleRate, 1);
     }
-
-    private ISampleProvider source { get; }
 
     public WaveFormat WaveFormat { get; }
 
     public int Read(float[] buffer, int offset, int count)
     {
-        var channels = source.WaveFormat.Channels;
+        var channels = _source.WaveFormat.Channels;
         // Output count is in mono frames; the source needs count times channels samples.
         var samplesNeeded = count * channels;
         var totalRead = 0;
@@ -93,7 +92,7 @@ public sealed class MonoDownmixSampleProvider : ISampleProvider
             toRead -= toRead % channels;
             if (toRead <= 0) break;
 
-            var read = source.Read(_sourceBuffer, 0, toRead);
+            var read = _source.Read(_sourceBuffer, 0, toRead);
             if (read == 0) break;
             totalRead += read;
 
