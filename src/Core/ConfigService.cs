@@ -442,7 +442,7 @@ public sealed class ConfigService
             return;
         }
 
-        var selfSpaceDirectory = SpaceService.GetSpaceDirectory("self");
+        var selfSpaceDirectory = SpaceService.GetSpaceDirectory(ConfigSpaceServiceDefaults.SelfSpaceId);
         var selfSpaceLibraryDirectory = Path.Combine(selfSpaceDirectory, "AudioLibrary");
         var selfSpaceClipsPath = Path.Combine(selfSpaceDirectory, "clips.json");
         if (!File.Exists(selfSpaceClipsPath))

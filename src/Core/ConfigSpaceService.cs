@@ -49,9 +49,9 @@ public sealed class ConfigSpaceService
         {
             var selfSpace = new ConfigSpaceRecord
             {
-                Id = "self",
+                Id = ConfigSpaceServiceDefaults.SelfSpaceId,
                 Name = "自我配置",
-                Kind = "Self"
+                Kind = ConfigSpaceKinds.Self
             };
             _index.Spaces.Add(selfSpace);
             _index.ActiveSpaceId = selfSpace.Id;
@@ -62,7 +62,7 @@ public sealed class ConfigSpaceService
 
         // Migrated data goes into the space with id "self" whenever one exists, whichever space is
         // active.
-        var active = GetSpace("self") ?? _index.Spaces[0];
+        var active = GetSpace(ConfigSpaceServiceDefaults.SelfSpaceId) ?? _index.Spaces[0];
         var appDirectory = GetSpaceDirectory(active.Id);
         Directory.CreateDirectory(appDirectory);
         Directory.CreateDirectory(Path.Combine(appDirectory, "AudioLibrary"));
@@ -121,7 +121,7 @@ public sealed class ConfigSpaceService
         {
             Id = Guid.NewGuid().ToString("N"),
             Name = EnsureUniqueName(name),
-            Kind = "Blank"
+            Kind = ConfigSpaceKinds.Blank
         };
 
         _index.Spaces.Add(space);
@@ -137,7 +137,7 @@ public sealed class ConfigSpaceService
         {
             Id = Guid.NewGuid().ToString("N"),
             Name = EnsureUniqueName(name),
-            Kind = "Package",
+            Kind = ConfigSpaceKinds.Package,
             SourcePackageCode = code,
             SourcePackageName = packageName,
             SourcePackageVersion = version
@@ -156,7 +156,7 @@ public sealed class ConfigSpaceService
         {
             Id = Guid.NewGuid().ToString("N"),
             Name = EnsureUniqueName(name),
-            Kind = "Copy",
+            Kind = ConfigSpaceKinds.Copy,
             SourcePackageCode = source.SourcePackageCode,
             SourcePackageName = source.SourcePackageName,
             SourcePackageVersion = source.SourcePackageVersion
@@ -293,9 +293,9 @@ public sealed class ConfigSpaceService
         {
             _index.Spaces.Add(new ConfigSpaceRecord
             {
-                Id = "self",
+                Id = ConfigSpaceServiceDefaults.SelfSpaceId,
                 Name = "自我配置",
-                Kind = "Self"
+                Kind = ConfigSpaceKinds.Self
             });
         }
 
