@@ -62,20 +62,20 @@ public sealed class ConfigSpaceService
 
         // Migrated data goes into the space with id "self" whenever one exists, whichever space is
         // active.
-        var active = GetSpace(ConfigSpaceServiceDefaults.SelfSpaceId) ?? _index.Spaces[0];
-        var appDirectory = GetSpaceDirectory(active.Id);
-        Directory.CreateDirectory(appDirectory);
-        Directory.CreateDirectory(Path.Combine(appDirectory, "AudioLibrary"));
+        var migrationSpace = GetSpace(ConfigSpaceServiceDefaults.SelfSpaceId) ?? _index.Spaces[0];
+        var spaceDirectory = GetSpaceDirectory(migrationSpace.Id);
+        Directory.CreateDirectory(spaceDirectory);
+        Directory.CreateDirectory(Path.Combine(spaceDirectory, "AudioLibrary"));
 
         // Migration runs only while the self space has no clips.json, so a second start never
         // copies the old root over migrated data.
-        var hasSelfConfig = File.Exists(Path.Combine(appDirectory, "clips.json"));
+        var hasSelfConfig = File.Exists(Path.Combine(spaceDirectory, "clips.json"));
         if (!hasSelfConfig && HasLegacyRootConfig())
         {
             // The backup comes first, so the old root files are kept in a timestamped folder
             // before anything is copied.
             BackupLegacyRoot();
-            CopyLegacyRootIntoSpace(appDirectory);
+            CopyLegacyRootIntoSpace(spaceDirectory);
         }
 
         SaveIndex();
