@@ -106,7 +106,7 @@ public sealed class LoudnessAnalysisQueue : IDisposable
                 {
                     analysis = new LoudnessAnalysisCache
                     {
-                        Status = "Failed",
+                        Status = LoudnessAnalysisStatus.Failed,
                         NormalizeGainDb = 0,
                         TargetLufs = AudioNormalizationModes.GetTargetLufs(request.Config),
                         PeakProtectionEnabled = request.Config.PeakProtectionEnabled,

@@ -35,7 +35,7 @@ public sealed class LoudnessAnalysisService
 
             return new LoudnessAnalysisCache
             {
-                Status = "Success",
+                Status = LoudnessAnalysisStatus.Success,
                 FilePath = signature.FilePath,
                 FileSizeBytes = signature.FileSizeBytes,
                 FileLastWriteUtc = signature.FileLastWriteUtc,
@@ -63,14 +63,14 @@ public sealed class LoudnessAnalysisService
         if (!IsFileSignatureCurrent(clip, clip.LoudnessAnalysis)) return true;
         // A failed result for an unchanged file is never re-queued, even if the settings have
         // changed, which avoids reanalysing a broken file on every play.
-        if (string.Equals(clip.LoudnessAnalysis.Status, "Failed", StringComparison.OrdinalIgnoreCase)) return false;
+        if (string.Equals(clip.LoudnessAnalysis.Status, LoudnessAnalysisStatus.Failed, StringComparison.OrdinalIgnoreCase)) return false;
         return !IsCacheForCurrentSettings(clip.LoudnessAnalysis, config);
     }
 
     public bool TryRefreshCachedGain(SoundClip clip, AudioNormalizationConfig config)
     {
         var cache = clip.LoudnessAnalysis;
-        if (cache is null || !string.Equals(cache.Status, "Success", StringComparison.OrdinalIgnoreCase) || !IsFileSignatureCurrent(clip, cache))
+        if (cache is null || !string.Equals(cache.Status, LoudnessAnalysisStatus.Success, StringComparison.OrdinalIgnoreCase) || !IsFileSignatureCurrent(clip, cache))
         {
             return false;
         }
@@ -131,7 +131,7 @@ public sealed class LoudnessAnalysisService
 
         var cache = clip.LoudnessAnalysis;
         if (cache is null || !IsFileSignatureCurrent(clip, cache)) return "未分析，播放时会使用默认音量并在后台分析";
-        if (string.Equals(cache.Status, "Failed", StringComparison.OrdinalIgnoreCase)) return "分析失败，已使用默认音量";
+        if (string.Equals(cache.Status, LoudnessAnalysisStatus.Failed, StringComparison.OrdinalIgnoreCase)) return "分析失败，已使用默认音量";
         // This may rewrite the cache for the current target and peak setting, so the text shows
         // the gain that will actually be applied.
         TryRefreshCachedGain(clip, config);
@@ -250,7 +250,7 @@ public sealed class LoudnessAnalysisService
     {
         return new LoudnessAnalysisCache
         {
-            Status = "Failed",
+            Status = LoudnessAnalysisStatus.Failed,
             FilePath = signature.FilePath,
             FileSizeBytes = signature.FileSizeBytes,
             FileLastWriteUtc = signature.FileLastWriteUtc,

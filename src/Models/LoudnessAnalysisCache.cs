@@ -23,7 +23,7 @@ public sealed class LoudnessAnalysisCache
     /// <summary>
     /// 分析状态字符串。
     /// </summary>
-    public string Status { get; set; } = "Success";
+    public string Status { get; set; } = LoudnessAnalysisStatus.Success;
 
     /// <summary>
     /// 失败时记录的诊断信息。
