@@ -11,7 +11,7 @@ public sealed class ToneSampleProvider : ISampleProvider
     {
         Frequency = frequency;
         Gain = gain;
-        WaveFormat = WaveFormat.CreateIeeeFloatWaveFormat(48_000, 1);
+        WaveFormat = WaveFormat.CreateIeeeFloatWaveFormat(AudioSamplePipeline.SampleRate, AudioSamplePipeline.Channels);
         // For the defaults, 48,000 × 0.35 gives 16,800 samples of tone.
         _totalSamples = (int)(WaveFormat.SampleRate * seconds);
     }

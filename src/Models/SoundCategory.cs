@@ -40,7 +40,7 @@ public sealed class SoundCategory : INotifyPropertyChanged
         get => _playbackMode;
         // Any value other than exactly "Sequential", including null or different casing, is stored
         // as "Random", so readers only ever see those two strings.
-        set { var newVal = value == "Sequential" ? "Sequential" : "Random"; if (_playbackMode == newVal) return; _playbackMode = newVal; OnPropertyChanged(); }
+        set { var newVal = value == CategoryPlaybackModes.Sequential ? CategoryPlaybackModes.Sequential : CategoryPlaybackModes.Random; if (_playbackMode == newVal) return; _playbackMode = newVal; OnPropertyChanged(); }
     }
 
     /// <summary>
@@ -66,7 +66,7 @@ public sealed class SoundCategory : INotifyPropertyChanged
 
     private string _name = "";
     private string? _hotkey;
-    private string _playbackMode = "Random";
+    private string _playbackMode = CategoryPlaybackModes.Random;
     private float _volume = 1.0f;
 
     public event PropertyChangedEventHandler? PropertyChanged;
