@@ -214,14 +214,14 @@ public sealed class ConfigService
         // the known values unchanged.
         config.Mode = config.Mode switch
         {
-            "Off" => "Off",
-            "Quiet" => "Quiet",
-            "VeryLoud" => "VeryLoud",
-            "Standard" => "Standard",
-            "Loud" => "Loud",
-            "VeryQuiet" => "VeryQuiet",
-            "Custom" => "Custom",
-            _ => "Standard"
+            AudioNormalizationModes.Off => AudioNormalizationModes.Off,
+            AudioNormalizationModes.Quiet => AudioNormalizationModes.Quiet,
+            AudioNormalizationModes.VeryLoud => AudioNormalizationModes.VeryLoud,
+            AudioNormalizationModes.Standard => AudioNormalizationModes.Standard,
+            AudioNormalizationModes.Loud => AudioNormalizationModes.Loud,
+            AudioNormalizationModes.VeryQuiet => AudioNormalizationModes.VeryQuiet,
+            AudioNormalizationModes.Custom => AudioNormalizationModes.Custom,
+            _ => AudioNormalizationModes.Standard
         };
         // The custom target stays in -30..-10 LUFS, and the trim in -12..0 dB; for example, -40
         // becomes -30 and a trim of 3 becomes 0.
