@@ -207,7 +207,7 @@ public sealed class AccountView : Window
             return;
         }
 
-        string nickname = _nicknameBox.Text.Trim();
+        var nickname = _nicknameBox.Text.Trim();
         // The limit applies after trimming and counts UTF-16 chars, so a character outside the
         // BMP, such as many emoji, counts as two toward the 24.
         if (nickname.Length > 24)
@@ -250,7 +250,7 @@ public sealed class AccountView : Window
         {
             // "vip_yearly" is the plan identifier sent to the server. ApplyOrder runs before the
             // browser opens, so the order number is kept even if the launch throws.
-            OrderResponse order = await _authApiClient.CreateOrderAsync("vip_yearly");
+            var order = await _authApiClient.CreateOrderAsync("vip_yearly");
             ApplyOrder(order);
             if (!string.IsNullOrWhiteSpace(order.PaymentUrl))
             {
@@ -279,7 +279,7 @@ public sealed class AccountView : Window
         {
             // The server's answer may carry a different status, and ApplyOrder stores whatever
             // order number it returns.
-            OrderResponse order = await _authApiClient.GetOrderAsync(_currentOrderNo);
+            var order = await _authApiClient.GetOrderAsync(_currentOrderNo);
             ApplyOrder(order);
         });
     }
@@ -310,8 +310,8 @@ public sealed class AccountView : Window
 
     private void RefreshText()
     {
-        AuthUser? user = _authStateService.CurrentUser;
-        LicenseStatus status = _licenseService.Current;
+        var user = _authStateService.CurrentUser;
+        var status = _licenseService.Current;
         _accountText.Text = user is null ? "未登录" : $"{user.DisplayName}（{user.AccountName}）";
         _loginText.Text = _authStateService.AccountStatus switch
         {
@@ -417,7 +417,7 @@ public sealed class AccountView : Window
 
     private static WpfTextBox Input(string text)
     {
-        WpfTextBox box = new()
+        return new WpfTextBox
         {
             Text = text,
             Height = 34,
@@ -428,7 +428,6 @@ public sealed class AccountView : Window
             BorderBrush = Brush("#334155"),
             CaretBrush = Brush("#FF4058")
         };
-        return box;
     }
 
     /// <summary>
@@ -455,6 +454,6 @@ public sealed class AccountView : Window
     {
         // ConvertFromString throws on text that is not a colour, so only well-formed "#RRGGBB"
         // literals are passed in here.
-        return new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(hex!));
+        return new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(hex));
     }
 }

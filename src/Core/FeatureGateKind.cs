@@ -1,5 +1,3 @@
-using GameMicSoundboard.App.Models;
-
 namespace GameMicSoundboard.App.Core;
 
 /// <summary>

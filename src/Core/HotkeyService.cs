@@ -205,7 +205,7 @@ public sealed class HotkeyService : IDisposable
         _source = HwndSource.FromHwnd(_windowHandle);
         _source?.AddHook(OnWindowMessage);
 
-        foreach (HotkeyBinding binding in bindings)
+        foreach (var binding in bindings)
         {
             Register(binding);
         }
@@ -214,8 +214,8 @@ public sealed class HotkeyService : IDisposable
         // remain served by the low-level hooks.
         if (_rawInputBindings.Count > 0 && !RegisterRawInput(_windowHandle))
         {
-            var raw = Marshal.GetLastWin32Error();
-            RegistrationFailed?.Invoke(this, $"Raw Input 快捷键注册失败（错误 {raw}），全屏游戏内可能无法触发。");
+            var winError = Marshal.GetLastWin32Error();
+            RegistrationFailed?.Invoke(this, $"Raw Input 快捷键注册失败（错误 {winError}），全屏游戏内可能无法触发。");
             _rawInputBindings.Clear();
             RawInputHotkeyCount = 0;
         }
@@ -842,5 +842,4 @@ public sealed class HotkeyService : IDisposable
 
         return null;
     }
-
 }
